@@ -110,8 +110,11 @@ namespace Aras.Diagnostics
                                      rect.Size);
                 }
 
-                    bmp.Save(filePath,
-                             System.Drawing.Imaging.ImageFormat.Png);
+                    using (var stream = File.Create(filePath))
+                    {
+                        bmp.Save(stream,
+                                 System.Drawing.Imaging.ImageFormat.Png);
+                    }
 
                 }
             }

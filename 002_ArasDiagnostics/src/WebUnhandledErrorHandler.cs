@@ -60,7 +60,7 @@ namespace Aras.Diagnostics
             
             foreach (var file in files)
             {
-                var filename = file.Split('\\').Last();
+                var filename = Path.GetFileName(file);
                 DateTime fileDate;
 
                 if (filename.Length >= 4 && DateTime.TryParseExact(filename.Remove(filename.Length - 4), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out fileDate))
