@@ -17,7 +17,6 @@ namespace Aras.Izenda.Reporting
     using global::Izenda.AdHoc;
     using global::Izenda.AdHoc.Database;
 
-    using InnovatorAdHocSettings = Aras.Izenda.Reporting.InnovatorAdHocSettings;
     using SpecPropType = System.Collections.Generic.KeyValuePair<string, Aras.Izenda.Reporting.InnovatorAdHocSettings.Property>;
 
     [SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling")]
