@@ -30,7 +30,7 @@ namespace Tests
 
         public string Run(string type, string method, string page, string query)
         {
-            var context = new HttpContext(new SimpleWorkerRequest(page, query, new StringWriter()));
+            var context = new HttpContext(new Request(page, query));
             session = session ?? new HttpSessionStateContainer("test", new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
             SessionStateUtility.AddHttpSessionStateToContext(context, session);
             HttpContext.Current = context;
@@ -48,6 +48,19 @@ namespace Tests
                 HttpContext.Current = null;
             }
         }
+
+        // A request of this machine's browser: the Host header and a referrer as a page of the client would send them.
+        class Request : SimpleWorkerRequest
+        {
+            public Request(string page, string query) : base(page, query, new StringWriter()) { }
+
+            public override string GetKnownRequestHeader(int index) =>
+                index == HeaderHost ? "127.0.0.1" : index == HeaderReferer ? Referrer : base.GetKnownRequestHeader(index);
+        }
+
+        public static string Referrer;
+
+        public void SetReferrer(string referrer) { Referrer = referrer; }
 
         /// <summary>Runs a static method of the test in the site's domain; its failure fails the test.</summary>
         public void Check(Action test, string query = "", string page = "rs.aspx")

@@ -54,6 +54,7 @@ namespace WebHost
     class Request : SimpleWorkerRequest
     {
         readonly string method;
+        readonly string page;
         readonly List<KeyValuePair<string, string>> headers;
         readonly byte[] body;
         readonly int port;
@@ -65,6 +66,7 @@ namespace WebHost
             : base(page, query, TextWriter.Null)
         {
             this.method = method;
+            this.page = page;
             this.headers = headers;
             this.body = body ?? new byte[0];
             this.port = port;
@@ -78,6 +80,11 @@ namespace WebHost
         }
 
         public override string GetHttpVerbName() => method;
+        public override string GetUriPath() => "/" + page;
+        public override string GetFilePath() => "/" + page;
+        public override string GetPathInfo() => "";
+        public override string GetRawUrl() => "/" + page + (GetQueryString().Length > 0 ? "?" + GetQueryString() : "");
+        public override string GetFilePathTranslated() => Path.Combine(HttpRuntime.AppDomainAppPath, page);
         public override string GetServerName() => "127.0.0.1";
         public override int GetLocalPort() => port;
         public override string GetRemoteAddress() => "127.0.0.1";
