@@ -62,10 +62,15 @@ namespace Tests
 
         public void SetReferrer(string referrer) { Referrer = referrer; }
 
+    }
+
+    public static class InSiteChecks
+    {
         /// <summary>Runs a static method of the test in the site's domain; its failure fails the test.</summary>
-        public void Check(Action test, string query = "", string page = "rs.aspx")
+        public static void Check(this InSite site, Action test, string query = "", string page = "rs.aspx")
         {
-            Assert.Null(Run(test.Method.DeclaringType.AssemblyQualifiedName, test.Method.Name, page, query));
+            string failure = site.Run(test.Method.DeclaringType.AssemblyQualifiedName, test.Method.Name, page, query);
+            Assert.True(failure == null, failure);
         }
     }
 }

@@ -155,6 +155,8 @@ namespace ItemServer
                         return "<Result>OK</Result>";
                     }
                     Set(item, request);
+                    // edit locks, updates and unlocks; update keeps the lock
+                    if (action == "edit" && item.SelectSingleNode("locked_by_id") != null) item.SelectSingleNode("locked_by_id").InnerText = "";
                     return Output(item);
                 case "GetFileUrls":
                     return string.Concat(List(Prop(request, "ids")).Select(id =>
@@ -181,14 +183,14 @@ namespace ItemServer
             modified.InnerText = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
         }
 
-        /// <summary>The id, the property criteria, the idlist and the where clause (COL='v' or COL in ('a','b'), joined by AND).</summary>
+        /// <summary>The id, the property criteria (compared without case, as the database does), the idlist and the where clause (COL='v' or COL in ('a','b'), joined by AND).</summary>
         static bool Matches(XmlElement item, XmlElement request)
         {
             if (request.HasAttribute("id") && item.GetAttribute("id") != request.GetAttribute("id")) return false;
             if (request.HasAttribute("idlist") && !List(request.GetAttribute("idlist")).Contains(item.GetAttribute("id"))) return false;
             foreach (XmlElement criterion in request.ChildNodes.OfType<XmlElement>().Where(c => c.Name != "select"))
             {
-                if (Prop(item, criterion.Name) != criterion.InnerText) return false;
+                if (!string.Equals(Prop(item, criterion.Name), criterion.InnerText, StringComparison.OrdinalIgnoreCase)) return false;
             }
             string where = request.GetAttribute("where");
             foreach (string condition in Regex.Split(where, @"\s+AND\s+", RegexOptions.IgnoreCase).Where(c => c.Trim().Length > 0))
@@ -198,7 +200,7 @@ namespace ItemServer
                 string column = m.Groups[1].Value.ToLowerInvariant();
                 string value = column == "id" ? item.GetAttribute("id") : Prop(item, column);
                 var values = Regex.Matches(m.Groups[3].Value, "'((?:[^']|'')*)'").Cast<Match>().Select(v => v.Groups[1].Value.Replace("''", "'"));
-                if (!values.Contains(value)) return false;
+                if (!values.Contains(value, StringComparer.OrdinalIgnoreCase)) return false;
             }
             return true;
         }
