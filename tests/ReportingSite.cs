@@ -29,6 +29,8 @@ namespace Tests
             foreach (string page in new[] { "rs.aspx", "other.aspx" })
                 File.WriteAllText(Path.Combine(Folder, "probe", page), "<%@ Page Language=\"C#\" EnableSessionState=\"false\" %>[<%= Context.Items[\"ITEMID\"] %>]");
             File.WriteAllText(Path.Combine(Folder, "probe", "conn.aspx"), "<%@ Page Language=\"C#\" EnableSessionState=\"false\" %><%= new Aras.Izenda.Reporting.Driver(null).ConnectionString %>");
+            File.WriteAllText(Path.Combine(Folder, "probe", "designer.aspx"), File.ReadAllText(Path.Combine(Folder, "ReportDesigner.aspx"))
+                .Replace("<%@ Page Language=\"C#\" %>", "<%@ Page Language=\"C#\" EnableSessionState=\"false\" %>"));
             Web = WebHost.Host.Create(Folder);
             Domain = InSite.Create(Folder);
         }

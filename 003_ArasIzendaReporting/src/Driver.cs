@@ -194,7 +194,13 @@ namespace Aras.Izenda.Reporting
 			{
 				if (Boolean.TryParse(InnovatorHelper.GetNodeElement(node, prop), out boolResult))
 				{
-					settings.HideAdvanced = boolResult;
+					switch (prop)
+					{
+						case "hide_advanced": settings.HideAdvanced = boolResult; break;
+						case "hide_all": settings.HideAll = boolResult; break;
+						case "allow_excluded_properties": settings.AllowExcludedProperties = boolResult; break;
+						case "hide_advanced_for_all": settings.HideAdvancedForAll = boolResult; break;
+					}
 				}
 			}
 

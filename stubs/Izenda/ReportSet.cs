@@ -57,7 +57,13 @@ namespace Izenda.AdHoc
     {
         public string Column { get; set; }
 
-        public string SqlOverride { get; set; }
+        private string sqlOverride = string.Empty;
+
+        public string SqlOverride
+        {
+            get { return sqlOverride; }
+            set { sqlOverride = value ?? string.Empty; }
+        }
 
         public string Value { get; set; }
 
