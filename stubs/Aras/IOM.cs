@@ -5,6 +5,7 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -25,20 +26,23 @@ namespace Aras.IOM
         private readonly XmlElement result;
         private readonly Innovator innovator;
 
-        internal Item(Innovator innovator, XmlDocument dom)
+        internal Item(Innovator innovator, XmlDocument dom) : this(innovator, dom, null)
+        {
+        }
+
+        /// <summary>One item of a reply, or, without a node, the items of the whole reply.</summary>
+        private Item(Innovator innovator, XmlDocument dom, XmlElement node)
         {
             this.innovator = innovator;
             this.dom = dom;
             fault = (XmlElement)dom.SelectSingleNode("//*[local-name()='Fault']");
             result = (XmlElement)dom.SelectSingleNode("//Result");
-            XmlNodeList items = result != null ? result.SelectNodes("Item") : fault != null ? null : dom.SelectNodes("/Item");
-            nodes = new XmlElement[items == null ? 0 : items.Count];
-            for (int i = 0; i < nodes.Length; i++) nodes[i] = (XmlElement)items[i];
-        }
-
-        private Item(Innovator innovator, XmlElement node) : this(innovator, node.OwnerDocument)
-        {
-            nodes = new[] { node };
+            if (node != null)
+                nodes = new[] { node };
+            else if (fault != null)
+                nodes = new XmlElement[0];
+            else
+                nodes = (result != null ? result.SelectNodes("Item") : dom.SelectNodes("/Item")).Cast<XmlElement>().ToArray();
         }
 
         public XmlDocument dom { get; private set; }
@@ -59,7 +63,7 @@ namespace Aras.IOM
 
         public int getItemCount() => isError() ? (isEmpty() ? 0 : -1) : nodes.Length;
 
-        public Item getItemByIndex(int index) => new Item(innovator, nodes[index]);
+        public Item getItemByIndex(int index) => new Item(innovator, dom, nodes[index]);
 
         public string getID() => Node?.GetAttribute("id");
 
@@ -95,14 +99,6 @@ namespace Aras.IOM
         public Item apply() => innovator.applyAML("<AML>" + Node.OuterXml + "</AML>");
     }
 
-    internal static class XmlExtensions
-    {
-        public static System.Collections.Generic.IEnumerable<T> OfType<T>(this XmlNodeList list)
-        {
-            foreach (object node in list) if (node is T) yield return (T)node;
-        }
-    }
-
     public class I18NSessionContext
     {
         private readonly XmlNode context;
@@ -119,7 +115,11 @@ namespace Aras.IOM
 
         public string GetTimeZone() => Value("time_zone");
 
-        public int GetCorporateToLocalOffset() => int.Parse("0" + Value("corporate_to_local_offset").TrimStart('0'), CultureInfo.InvariantCulture);
+        public int GetCorporateToLocalOffset()
+        {
+            string offset = Value("corporate_to_local_offset");
+            return offset.Length == 0 ? 0 : int.Parse(offset, CultureInfo.InvariantCulture);
+        }
     }
 
     public class HttpServerConnection
