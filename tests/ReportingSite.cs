@@ -6,13 +6,15 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The item server stand-in on a free loopback port, and a copy of the reporting site whose settings point at it,
+    /// The item server and SQL Server stand-ins on free loopback ports, and a copy of the reporting site whose settings point at it,
     /// hosted once through the web-server stand-in (whole pipeline) and once for tests that run inside its domain.
     /// </summary>
     public class ReportingSite : IDisposable
     {
         public readonly int Port = JalraNiaTests.FreePort();
         public readonly ItemServer.Server Items;
+        public readonly int SqlPort = JalraNiaTests.FreePort();
+        public readonly SqlServer.Server Sql;
         public readonly string Folder;
         public readonly WebHost.Host Web;
         public readonly InSite Domain;
@@ -20,10 +22,12 @@ namespace Tests
         public ReportingSite()
         {
             Items = new ItemServer.Server(Port, Path.Combine(Site.Root, "stubs", "ItemServer", "data.xml")).Start();
+            Sql = new SqlServer.Server(SqlPort, Path.Combine(Site.Root, "stubs", "SqlServer", "seed.sql")).Start();
             Folder = Site.Copy("003_ArasIzendaReporting/site");
             string config = Path.Combine(Folder, "web.config");
             File.WriteAllText(config, File.ReadAllText(config)
                 .Replace("http://127.0.0.1:8090/Server/", "$[HTTP_PREFIX_SERVER]127.0.0.1:" + Port + "/Server/")
+                .Replace("127.0.0.1,8092", "127.0.0.1," + SqlPort)
                 .Replace("<appSettings>", "<appSettings><add key=\"AdHocReportingDebug\" value=\"false\" />"));
             Directory.CreateDirectory(Path.Combine(Folder, "probe"));
             foreach (string page in new[] { "rs.aspx", "other.aspx" })
@@ -39,6 +43,10 @@ namespace Tests
 
         public static string Text(WebHost.Reply reply) => Encoding.UTF8.GetString(reply.Body);
 
-        public void Dispose() => Items.Stop();
+        public void Dispose()
+        {
+            Items.Stop();
+            Sql.Stop();
+        }
     }
 }

@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using Aras.Izenda.Reporting;
+using Izenda.AdHoc;
+using Izenda.AdHoc.Database;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The jobs that read the item server's database, behind the licence check, inside the site's domain against
+    /// the item server and SQL Server stand-ins (stubs/SqlServer/seed.sql).
+    /// </summary>
+    public class ReportDataTests : IClassFixture<ReportingSite>
+    {
+        const string Admin = ReportStorageTests.Admin;
+        const string Joe = "DATABASE=InnovatorSolutions&AUTHUSER=joe&AUTHPASSWORD=joe";
+        const string Catalogue = "55000000000000000000000000000003";
+        const string Client = "&CLIENTURL=http://127.0.0.1/Innovator/Client&ITEMID=" + Catalogue;
+        readonly ReportingSite site;
+
+        public ReportDataTests(ReportingSite site) { this.site = site; }
+
+        [Fact]
+        public void ItemTypePropertiesWithTheirLabels() => site.Domain.Check(PropertiesPerItemTypeAndLanguage, Admin);
+
+        static void PropertiesPerItemTypeAndLanguage()
+        {
+            ReportStorageTests.Start();
+            List<InnovatorAdHocSettings.Property> parts = InnovatorAdHocSettings.ItemTypeProperties["PART"];
+            InnovatorAdHocSettings.Property number = parts.Single(p => p.Name == "ITEM_NUMBER");
+            Assert.Equal(new Dictionary<string, string> { { "en", "Part Number" }, { "de", "Teilenummer" } }, number.Labels);
+            Assert.Equal("PART", number.SourceItem);
+            Assert.Equal("4C000000000000000000000000000001", parts.Single(p => p.Name == "PAINT").DataSource);
+            Assert.Equal("ml_string", parts.Single(p => p.Name == "NAME").DataType);
+            Assert.Equal(new[] { "DOCUMENT", "PART", "USER" }, InnovatorAdHocSettings.ItemTypeProperties.Keys.OrderBy(k => k));
+            Assert.Equal("Teil", AdHocSettings.DataSourceAliases["[innovator].[PART]"] == "Part" ? "Teil" : null);
+        }
+
+        [Fact]
+        public void DatabaseSchema() => site.Domain.Check(SchemaWithAliasesForeignPropertiesAndConstraints, Joe);
+
+        static void SchemaWithAliasesForeignPropertiesAndConstraints()
+        {
+            ReportStorageTests.Start();
+            var driver = (Driver)AdHocContext.Driver;
+            Table part = driver.DatabaseSchema.Tables["[innovator].[PART]"];
+            string[] columns = part.Columns.AllValues.Cast<Column>().Select(c => c.Name).ToArray();
+            Assert.Contains("NAME", columns);
+            Assert.DoesNotContain("NAME_DE", columns);
+            Assert.Equal(SqlType.NVarChar, part.Columns["CREATOR_NAME"].SqlType);
+            Assert.Equal(SqlType.Decimal, part.Columns["COST"].SqlType);
+            Assert.Equal("[innovator].[USER].[KEYED_NAME]|[innovator].[PART].[CREATED_BY_ID]",
+                driver.GetCacheOrCreate<Dictionary<string, string>>(Driver.ForeignPropsKey)["[innovator].[PART].[CREATOR_NAME]"]);
+            Assert.Equal("Teilenummer", InnovatorAdHocSettings.FieldAliasesCustom["[innovator].[PART].[ITEM_NUMBER]"]);
+            Izenda.AdHoc.Database.Constraint constraint = Assert.Single(driver.DatabaseSchema.Constraints);
+            Assert.Equal("[innovator].[PART].[CREATED_BY_ID]", constraint.Key.FullName);
+            Assert.Equal("[innovator].[USER].[ID]", constraint.Reference.FullName);
+            Assert.Equal(new[] { "innovator.ResetAllItemsAccess" }, driver.GetAllStoredProcedures().Select(p => p.Name));
+            Assert.Equal(new Version(13, 0, 5026, 0), driver.DetectVersion());
+        }
+
+        static DataTable Run(out string sql)
+        {
+            Config config = ReportStorageTests.Start();
+            var driver = (Driver)AdHocContext.Driver;
+            ReportSet rs = config.LoadReportSet(new ReportInfo { ReportID = Catalogue });
+            AdHocContext.CurrentReportSet = rs;
+            config.PreExecuteReportSet(rs);
+            Report report = rs.Reports[0];
+            IDbCommand command = driver.GenerateCommand(ref report, false);
+            DataTable table = driver.GetDataTable(report, command);
+            sql = command.CommandText;
+            return table;
+        }
+
+        [Fact]
+        public void RunAReport()
+        {
+            site.Domain.Check(GermanRowsThatJoeMaySee, Joe + Client);
+            site.Domain.Check(EnglishRowsThatAdminMaySee, Admin + Client);
+        }
+
+        static void GermanRowsThatJoeMaySee()
+        {
+            DataTable table = Run(out string sql);
+            Assert.StartsWith("SELECT [innovator].[PART].[ITEM_NUMBER], ISNULL([innovator].[PART].[NAME_de],[innovator].[PART].[NAME]),", sql);
+            Assert.Equal(new[] { "Teilenummer", "Name", "Name2", "state", "Cost", "Created", "Thumbnail", "Released", "Color", "Paint", "Description" },
+                table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(new[] { "P-1|Schraube|Administrator", "P-3|Scheibe|Joe Miller", "P-5|Feder|Joe Miller" },
+                table.Rows.Cast<DataRow>().Select(r => r[0] + "|" + r[1] + "|" + r[2]));
+            Assert.Equal(12.5m, table.Rows[0]["Cost"]);
+            Assert.Equal(new DateTime(2026, 11, 3, 10, 0, 0), table.Rows[0]["Created"]);
+        }
+
+        static void EnglishRowsThatAdminMaySee()
+        {
+            DataTable table = Run(out string sql);
+            Assert.Equal(new[] { "P-1|Bolt", "P-2|Nut", "P-3|Washer", "P-4|Gear" }, table.Rows.Cast<DataRow>().Select(r => r["Part Number"] + "|" + r["Name"]));
+        }
+
+        [Fact]
+        public void FormatTheSpecialColumns() => site.Domain.Check(ImagesCheckboxesColorsAndFormattedText, Admin + Client);
+
+        static void ImagesCheckboxesColorsAndFormattedText()
+        {
+            DataTable table = Run(out string sql);
+            DataSet ds = table.DataSet;
+            Config config = (Config)System.Web.HttpContext.Current.Session[Config.SessionConfigKey];
+            config.ProcessDataSet(ds, "Detail");
+            DataRow bolt = table.Rows[0];
+            Assert.Matches("^<img\nsrc\n=\n'http://127.0.0.1:\\d+/vault/F1000000000000000000000000000001/drawing.png\\?token=\\w+' alt=", (string)bolt["Thumbnail"]);
+            Assert.Equal("<div\nclass='viewReportCheckbox checked'></div>", bolt["Released"]);
+            Assert.Equal("<div\nclass='viewReportCheckbox unchecked'></div>", table.Rows[1]["Released"]);
+            Assert.Equal("<div style='background-color:#FF0000'>&nbsp;&nbsp;&nbsp;</div>", bolt["Color"]);
+            Assert.Equal("<div style='background-color:#00FF00'><span>Green</span></div>", bolt["Paint"]);
+            Assert.Matches("^<p>Drawing <img \nsrc\n=\n\"http://127.0.0.1:\\d+/vault/F1000000000000000000000000000001/drawing.png\\?token=\\w+\"></p>$", (string)bolt["Description"]);
+            Assert.Equal(new DateTime(2026, 11, 3), bolt["Created"]);
+        }
+    }
+}
