@@ -36,8 +36,9 @@ namespace Tests
             Assert.Equal("PART", number.SourceItem);
             Assert.Equal("4C000000000000000000000000000001", parts.Single(p => p.Name == "PAINT").DataSource);
             Assert.Equal("ml_string", parts.Single(p => p.Name == "NAME").DataType);
+            Assert.Equal(new Dictionary<string, string> { { "en", "state" }, { "de", "" } }, parts.Single(p => p.Name == "STATE").Labels);
             Assert.Equal(new[] { "DOCUMENT", "PART", "USER" }, InnovatorAdHocSettings.ItemTypeProperties.Keys.OrderBy(k => k));
-            Assert.Equal("Teil", AdHocSettings.DataSourceAliases["[innovator].[PART]"] == "Part" ? "Teil" : null);
+            Assert.Equal("Part", AdHocSettings.DataSourceAliases["[innovator].[PART]"]);
         }
 
         [Fact]
@@ -119,6 +120,43 @@ namespace Tests
             Assert.Equal("<div style='background-color:#00FF00'><span>Green</span></div>", bolt["Paint"]);
             Assert.Matches("^<p>Drawing <img \nsrc\n=\n\"http://127.0.0.1:\\d+/vault/F1000000000000000000000000000001/drawing.png\\?token=\\w+\"></p>$", (string)bolt["Description"]);
             Assert.Equal(new DateTime(2026, 11, 3), bolt["Created"]);
+        }
+    
+        [Fact]
+        public void RulesOfTheDataPaths()
+        {
+            site.Domain.Check(ANotBlankPermissionFilterGivesWay, Admin);
+            site.Domain.Check(AFailingStatementReachesTheCaller, Admin);
+        }
+
+        static Report Parts(string column)
+        {
+            var rs = new ReportSet();
+            rs.JoinedTables.Add(new JoinedTable { TableName = "[innovator].[PART]" });
+            rs.Reports.Add(new Report { Name = "Detail" });
+            rs.Reports[0].Fields.Add(new Field { ColumnName = "[innovator].[PART].[" + column + "]", Description = column });
+            return rs.Reports[0];
+        }
+
+        static void ANotBlankPermissionFilterGivesWay()
+        {
+            ReportStorageTests.Start();
+            var driver = (Driver)AdHocContext.Driver;
+            Report report = Parts("ITEM_NUMBER");
+            report.Filters.Add(new Filter { Column = "[innovator].[PART].[PERMISSION_ID]" });
+            IDbCommand command = driver.CreateCommand("SELECT [innovator].[PART].[ITEM_NUMBER] FROM [innovator].[PART] WHERE " +
+                "(NOT([innovator].[PART].[PERMISSION_ID] IS NULL OR CAST([innovator].[PART].[PERMISSION_ID] AS nvarchar)=''))");
+            Assert.Equal(5, driver.GetDataTable(report, command).Rows.Count);
+            Assert.EndsWith(" WHERE 1=1", command.CommandText);
+        }
+
+        static void AFailingStatementReachesTheCaller()
+        {
+            ReportStorageTests.Start();
+            var driver = (Driver)AdHocContext.Driver;
+            Report report = Parts("MISSING");
+            IDbCommand command = driver.GenerateCommand(ref report, false);
+            Assert.Contains("MISSING", Assert.Throws<SqlException>(() => driver.GetDataTable(report, command)).Message);
         }
     }
 }
