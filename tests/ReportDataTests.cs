@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Reflection;
+using Aras.IOME;
 using Aras.Izenda.Reporting;
 using Izenda.AdHoc;
 using Izenda.AdHoc.Database;
@@ -157,6 +159,51 @@ namespace Tests
             Report report = Parts("MISSING");
             IDbCommand command = driver.GenerateCommand(ref report, false);
             Assert.Contains("MISSING", Assert.Throws<SqlException>(() => driver.GetDataTable(report, command)).Message);
+        }
+    
+        [Fact]
+        public void CalculatedField() => site.Domain.Check(AnExpressionReachesTheSelect, Admin);
+
+        static void AnExpressionReachesTheSelect()
+        {
+            ReportStorageTests.Start();
+            var driver = (Driver)AdHocContext.Driver;
+            Report report = Parts("COST");
+            report.Fields[0].Coefficient = "[COST] * 2";
+            IDbCommand command = driver.GenerateCommand(ref report, false);
+            Assert.Equal("SELECT [innovator].[PART].[COST] * 2 FROM [innovator].[PART]", command.CommandText);
+            Assert.Equal(new[] { 25m, 1.5m, 0.2m, 96m, 4.4m }, driver.GetDataTable(report, command).Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r[0])));
+            report = Parts("COST");
+            report.Fields[0].Coefficient = "sum({0})";
+            Assert.Equal("SELECT SUM([innovator].[PART].[COST]) FROM [innovator].[PART]", driver.GenerateCommand(ref report, false).CommandText);
+            Assert.True((bool)typeof(Field).GetField("ExpressionHasAggregateFunction", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(report.Fields[0]));
+        }
+
+        [Fact]
+        public void CalculatedFieldRefusals() => site.Domain.Check(ForbiddenWordsUnknownNamesAndHiddenColumns, Admin);
+
+        static void ForbiddenWordsUnknownNamesAndHiddenColumns()
+        {
+            ReportStorageTests.Start();
+            Func<string, string> refusal = expression =>
+            {
+                Report report = Parts("COST");
+                report.Fields[0].Coefficient = expression;
+                return Assert.Throws<ItemErrorException>(() => AdHocContext.Driver.GenerateCommand(ref report, false)).Message;
+            };
+            Assert.StartsWith("Illegal operation", refusal("[COST]; DROP TABLE PART"));
+            Assert.StartsWith("Illegal operation", refusal("(SELECT MAX([COST]) FROM PART)"));
+            Assert.StartsWith("Unknown field \"PRICE\"", refusal("[PRICE] * 2"));
+            Assert.StartsWith("Unknown field \"WEIGHT\"", refusal("[COST] [WEIGHT]"));
+            AdHocSettings.HiddenColumns = new[] { "[innovator].[PART].[COST]" };
+            try
+            {
+                Assert.StartsWith("Field \"COST\" not allowed", refusal("[COST] * 2"));
+            }
+            finally
+            {
+                AdHocSettings.HiddenColumns = new string[0];
+            }
         }
     }
 }

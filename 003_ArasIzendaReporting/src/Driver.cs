@@ -1323,7 +1323,7 @@ ON
 				}
 				catch (Exception ex)
 				{
-					throw new ItemErrorException("Unknown field \"{0}\" at expression: \"{1}\"".FormatInvariant(ex.Message, source));
+					throw new ItemErrorException("Unknown field \"{0}\" at expression: \"{1}\"".FormatInvariant((ex.InnerException ?? ex).Message, source));
 				}
 
 				// I. ii. 7. undo functions

@@ -30,7 +30,7 @@ namespace Izenda.AdHoc
         public string Caption { get; set; }
     }
 
-    public class Field
+    public partial class Field
     {
         public string ColumnName { get; set; }
 
@@ -113,7 +113,8 @@ namespace Izenda.AdHoc
 
         public string RightConditionTable { get; set; }
 
-        public Table DbTable => new Table(TableName);
+        /// <summary>The table of the driver's database schema, with its columns.</summary>
+        public Table DbTable => AdHocContext.Driver.DatabaseSchema.Tables[TableName];
     }
 
     public class JoinedTableCollection : List<JoinedTable>
