@@ -66,7 +66,7 @@ namespace Tests
             Assert.Equal(new Version(13, 0, 5026, 0), driver.DetectVersion());
         }
 
-        static DataTable Run(out string sql)
+        static DataTable Run(out string sql, Field added = null)
         {
             Config config = ReportStorageTests.Start();
             var driver = (Driver)AdHocContext.Driver;
@@ -74,6 +74,7 @@ namespace Tests
             AdHocContext.CurrentReportSet = rs;
             config.PreExecuteReportSet(rs);
             Report report = rs.Reports[0];
+            if (added != null) report.Fields.Add(added);
             IDbCommand command = driver.GenerateCommand(ref report, false);
             DataTable table = driver.GetDataTable(report, command);
             sql = command.CommandText;
@@ -106,14 +107,22 @@ namespace Tests
         }
 
         [Fact]
-        public void FormatTheSpecialColumns() => site.Domain.Check(ImagesCheckboxesColorsAndFormattedText, Admin + Client);
+        public void FormatTheSpecialColumns()
+        {
+            site.Domain.Check(ImagesCheckboxesColorsAndFormattedText, Admin + Client);
+            site.Domain.Check(DatesStayAsStoredBesideAFieldWithAnOperator, Admin + Client);
+        }
+
+        static DataTable Formatted(Field added = null)
+        {
+            DataTable table = Run(out string sql, added);
+            ((Config)System.Web.HttpContext.Current.Session[Config.SessionConfigKey]).ProcessDataSet(table.DataSet, "Detail");
+            return table;
+        }
 
         static void ImagesCheckboxesColorsAndFormattedText()
         {
-            DataTable table = Run(out string sql);
-            DataSet ds = table.DataSet;
-            Config config = (Config)System.Web.HttpContext.Current.Session[Config.SessionConfigKey];
-            config.ProcessDataSet(ds, "Detail");
+            DataTable table = Formatted();
             DataRow bolt = table.Rows[0];
             Assert.Matches("^<img\nsrc\n=\n'http://127.0.0.1:\\d+/vault/F1000000000000000000000000000001/drawing.png\\?token=\\w+' alt=", (string)bolt["Thumbnail"]);
             Assert.Equal("<div\nclass='viewReportCheckbox checked'></div>", bolt["Released"]);
@@ -121,7 +130,13 @@ namespace Tests
             Assert.Equal("<div style='background-color:#FF0000'>&nbsp;&nbsp;&nbsp;</div>", bolt["Color"]);
             Assert.Equal("<div style='background-color:#00FF00'><span>Green</span></div>", bolt["Paint"]);
             Assert.Matches("^<p>Drawing <img \nsrc\n=\n\"http://127.0.0.1:\\d+/vault/F1000000000000000000000000000001/drawing.png\\?token=\\w+\"></p>$", (string)bolt["Description"]);
-            Assert.Equal(new DateTime(2026, 11, 3), bolt["Created"]);
+            Assert.Equal(new DateTime(2026, 11, 5), table.Rows[1]["Created"]);
+        }
+
+        static void DatesStayAsStoredBesideAFieldWithAnOperator()
+        {
+            DataTable table = Formatted(new Field { ColumnName = "[innovator].[PART].[CREATED_ON]", Operator = FieldOperator.Count });
+            Assert.Equal(new DateTime(2026, 11, 4, 23, 30, 0), table.Rows[1]["Created"]);
         }
     
         [Fact]

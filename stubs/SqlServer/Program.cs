@@ -113,13 +113,14 @@ CREATE TABLE sys.foreign_key_columns (constraint_object_id int, parent_object_id
                         Insert("INFORMATION_SCHEMA.COLUMNS", "innovator", tables[t], column["name"], id, TypeName.Match((string)column["type"]).Groups[1].Value.ToLowerInvariant());
                     }
                 }
+                long keyId = tables.Count;
                 for (int t = 0; t < tables.Count; t++)
                 {
                     foreach (DataRow key in Pragma("foreign_key_list", tables[t]).Rows)
                     {
-                        long keyId = objectNames.Count + 1, referenced = tables.FindIndex(n => n.Equals((string)key["table"], StringComparison.OrdinalIgnoreCase)) + 1;
+                        long referenced = tables.FindIndex(n => n.Equals((string)key["table"], StringComparison.OrdinalIgnoreCase)) + 1;
                         string name = "FK_" + tables[t] + "_" + key["from"];
-                        objectNames[keyId] = name;
+                        objectNames[++keyId] = name;
                         Insert("sys.foreign_keys", keyId, name, t + 1, referenced);
                         Insert("sys.foreign_key_columns", keyId, t + 1, ColumnId(t + 1, (string)key["from"]), referenced, ColumnId(referenced, (string)key["to"]));
                         Insert("INFORMATION_SCHEMA.TABLE_CONSTRAINTS", name, "innovator", tables[t], "FOREIGN KEY");
