@@ -189,14 +189,22 @@ CREATE TABLE sys.foreign_key_columns (constraint_object_id int, parent_object_id
                         byte[] message = ReadMessage(stream, out type);
                         if (message == null) return;
                         var output = new BinaryWriter(new MemoryStream(), Encoding.Unicode);
-                        switch (type)
+                        try
                         {
-                            case 0x12: PreLogin(output); break;
-                            case 0x10: Login(output); break;
-                            case 0x01: Batch(Encoding.Unicode.GetString(message, AllHeadersLength(message), message.Length - AllHeadersLength(message)), new Dictionary<string, object>(), output, false); break;
-                            case 0x03: Rpc(message, output); break;
-                            case 0x06: Done(output, 0xFD, 0x20, 0); break;
-                            default: throw new NotSupportedException("TDS message type " + type);
+                            switch (type)
+                            {
+                                case 0x12: PreLogin(output); break;
+                                case 0x10: Login(output); break;
+                                case 0x01: Batch(Encoding.Unicode.GetString(message, AllHeadersLength(message), message.Length - AllHeadersLength(message)), new Dictionary<string, object>(), output, false); break;
+                                case 0x03: Rpc(message, output); break;
+                                case 0x06: Done(output, 0xFD, 0x20, 0); break;
+                                default: throw new NotSupportedException("TDS message type " + type);
+                            }
+                        }
+                        catch (Exception e) when (e is NotSupportedException || e is EndOfStreamException || e is ArgumentException)
+                        {
+                            output = new BinaryWriter(new MemoryStream(), Encoding.Unicode);
+                            Error(output, e.Message, 0xFD);
                         }
                         WriteMessage(stream, ((MemoryStream)output.BaseStream).ToArray());
                     }
