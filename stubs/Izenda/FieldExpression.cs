@@ -242,7 +242,7 @@ namespace Izenda.AdHoc
                 {
                     text = fullNames && names.TryGetValue(sql, out string fullName) ? fullName : sql;
                 }
-                result.Append(item.Space).Append(text == "{0}" ? (string.IsNullOrEmpty(field.ColumnSql) ? field.SqlName : field.ColumnSql) : text);
+                result.Append(item.Space).Append(text == "{0}" ? field.SelectedColumn : text);
             }
             return result.ToString();
         }

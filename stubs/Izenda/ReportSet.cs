@@ -50,6 +50,9 @@ namespace Izenda.AdHoc
 
         public string SqlName => ColumnName;
 
+        /// <summary>What the report selects for the field without an expression: its SQL override, or else its column.</summary>
+        internal string SelectedColumn => string.IsNullOrEmpty(ColumnSql) ? SqlName : ColumnSql;
+
         public string ClearDescription => Description;
     }
 

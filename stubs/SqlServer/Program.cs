@@ -450,10 +450,9 @@ CREATE TABLE sys.foreign_key_columns (constraint_object_id int, parent_object_id
                 {
                     names[i] = reader.GetName(i);
                     Match type = TypeName.Match(reader.GetDataTypeName(i) ?? "");
-                    types[i] = type.Groups[1].Value.ToLowerInvariant();
                     precisions[i] = type.Groups[2].Success ? int.Parse(type.Groups[2].Value, CultureInfo.InvariantCulture) : 18;
                     scales[i] = type.Groups[3].Success ? int.Parse(type.Groups[3].Value, CultureInfo.InvariantCulture) : 0;
-                    if (!Declared.Contains(types[i]))
+                    if (!Declared.TryGetValue(type.Groups[1].Value.ToLowerInvariant(), out types[i]))
                     {
                         var values = Rows.Select(r => r[i]).Where(v => v != DBNull.Value).ToList();
                         types[i] = values.Count > 0 && values.All(v => v is long || v is int) ? "bigint"
@@ -462,8 +461,14 @@ CREATE TABLE sys.foreign_key_columns (constraint_object_id int, parent_object_id
                 }
             }
 
-            static readonly string[] Declared = { "int", "integer", "smallint", "tinyint", "bigint", "decimal", "numeric", "money", "float", "real", "bit",
-                "datetime", "smalldatetime", "date", "nvarchar", "varchar", "nchar", "char", "text", "ntext" };
+            // Declared SQL types by the type each goes out as.
+            static readonly Dictionary<string, string> Declared = new Dictionary<string, string>
+            {
+                { "int", "int" }, { "integer", "int" }, { "smallint", "int" }, { "tinyint", "int" }, { "bigint", "bigint" },
+                { "decimal", "decimal" }, { "numeric", "decimal" }, { "money", "decimal" }, { "float", "float" }, { "real", "float" }, { "bit", "bit" },
+                { "datetime", "datetime" }, { "smalldatetime", "datetime" }, { "date", "datetime" },
+                { "nvarchar", "nvarchar" }, { "varchar", "nvarchar" }, { "nchar", "nvarchar" }, { "char", "nvarchar" }, { "text", "nvarchar" }, { "ntext", "nvarchar" }
+            };
 
             public void Write(BinaryWriter output)
             {
@@ -475,12 +480,12 @@ CREATE TABLE sys.foreign_key_columns (constraint_object_id int, parent_object_id
                     output.Write((ushort)0x0001);
                     switch (types[i])
                     {
-                        case "int": case "integer": case "smallint": case "tinyint": output.Write(new byte[] { 0x26, 4 }); break;
+                        case "int": output.Write(new byte[] { 0x26, 4 }); break;
                         case "bigint": output.Write(new byte[] { 0x26, 8 }); break;
-                        case "decimal": case "numeric": case "money": output.Write(new byte[] { 0x6A, 17, (byte)precisions[i], (byte)scales[i] }); break;
-                        case "float": case "real": output.Write(new byte[] { 0x6D, 8 }); break;
+                        case "decimal": output.Write(new byte[] { 0x6A, 17, (byte)precisions[i], (byte)scales[i] }); break;
+                        case "float": output.Write(new byte[] { 0x6D, 8 }); break;
                         case "bit": output.Write(new byte[] { 0x68, 1 }); break;
-                        case "datetime": case "smalldatetime": case "date": output.Write(new byte[] { 0x6F, 8 }); break;
+                        case "datetime": output.Write(new byte[] { 0x6F, 8 }); break;
                         default:
                             output.Write((byte)0xE7);
                             output.Write((ushort)0xFFFF);
@@ -502,12 +507,12 @@ CREATE TABLE sys.foreign_key_columns (constraint_object_id int, parent_object_id
                 bool isNull = value == DBNull.Value || value == null;
                 switch (type)
                 {
-                    case "int": case "integer": case "smallint": case "tinyint": case "bigint":
+                    case "int": case "bigint":
                         output.Write((byte)(isNull ? 0 : type == "bigint" ? 8 : 4));
                         if (type == "bigint" && !isNull) output.Write(Convert.ToInt64(value, CultureInfo.InvariantCulture));
                         else if (!isNull) output.Write(Convert.ToInt32(value, CultureInfo.InvariantCulture));
                         break;
-                    case "decimal": case "numeric": case "money":
+                    case "decimal":
                         output.Write((byte)(isNull ? 0 : 17));
                         if (isNull) break;
                         decimal number = Math.Round(Convert.ToDecimal(value, CultureInfo.InvariantCulture), scale, MidpointRounding.AwayFromZero);
@@ -518,7 +523,7 @@ CREATE TABLE sys.foreign_key_columns (constraint_object_id int, parent_object_id
                         output.Write(bits[2]);
                         output.Write(0);
                         break;
-                    case "float": case "real":
+                    case "float":
                         output.Write((byte)(isNull ? 0 : 8));
                         if (!isNull) output.Write(Convert.ToDouble(value, CultureInfo.InvariantCulture));
                         break;
@@ -526,7 +531,7 @@ CREATE TABLE sys.foreign_key_columns (constraint_object_id int, parent_object_id
                         output.Write((byte)(isNull ? 0 : 1));
                         if (!isNull) output.Write((byte)(Convert.ToBoolean(value, CultureInfo.InvariantCulture) ? 1 : 0));
                         break;
-                    case "datetime": case "smalldatetime": case "date":
+                    case "datetime":
                         output.Write((byte)(isNull ? 0 : 8));
                         if (isNull) break;
                         TimeSpan since = Convert.ToDateTime(value, CultureInfo.InvariantCulture) - new DateTime(1900, 1, 1);
