@@ -64,7 +64,7 @@ namespace Tests
             int port = FreePort();
             var served = Serve(port, 200, "first<br>second<br/>third");
             string output = Run("http://127.0.0.1:" + port + "/rs.aspx", "7", "izu:John Doe", "izp:p&w", "t:tenant 1,tenant 2");
-            Assert.Equal("/rs.aspx?run_scheduled_reports=7&izUser=John+Doe&izPassword=p%26w&tenants=tenant%201,tenant%202", served.Result);
+            Assert.Equal("/rs.aspx?run_scheduled_reports=7&izUser=John+Doe&izPassword=p%26w&tenants=tenant+1%2ctenant+2", served.Result);
             Assert.Equal("first" + Environment.NewLine + "second" + Environment.NewLine + "third", output);
         }
 

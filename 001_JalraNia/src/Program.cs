@@ -94,14 +94,14 @@ Sample: JalraNia http://domain.com/reports/rs.aspx 1 u:Admin p:123 izu:John izp:
                     var fullServerPath = string.Format("{0}?run_scheduled_reports={1}{3}{4}{2}", 
                         serverPath, minutes,
                         string.IsNullOrEmpty(tenants)
-                            ? "" : "&tenants=" + tenants,
+                            ? "" : "&tenants=" + HttpUtility.UrlEncode(tenants),
                         string.IsNullOrEmpty(telteraUser)
                             ? "" : string.Format("&izUser={0}", HttpUtility.UrlEncode(telteraUser)),
                         string.IsNullOrEmpty(telteraPassword)
                             ? "" : string.Format("&izPassword={0}", HttpUtility.UrlEncode(telteraPassword)));
 
-                    // The query places izUser and izPassword before tenants. Tenants are appended
-                    // without URL encoding, so commas and spaces go through exactly as typed.
+                    // The query places izUser and izPassword before tenants. Tenants are URL encoded
+                    // like the other values, so the server reads the names exactly as typed.
                     Stream stream = client.OpenRead(fullServerPath);
                     using (var sr = new StreamReader(stream))
                     {
