@@ -51,9 +51,11 @@ namespace Tests
             foreach (string name in new[] { "2020-01-01.log", DateTime.Now.AddDays(-3).ToString("yyyy-MM-dd") + ".log", "notes.log", "2020-13-45.log" })
                 File.WriteAllText(Path.Combine(Logs, name), "old");
             var host = WebHost.Host.Create(site);
-            Reply = Site.Request(host, "POST", "/Throw.aspx", "a=1", Encoding.UTF8.GetBytes("name=value"),
-                "Content-Type", "application/x-www-form-urlencoded", "Content-Length", "10",
+            Reply = Site.Request(host, "POST", "/Throw.aspx", "a=1", Encoding.UTF8.GetBytes("name=value&password=letmein"),
+                "Content-Type", "application/x-www-form-urlencoded", "Content-Length", "27",
                 "Authorization", "Basic YWRtaW46c2VjcmV0", "Cookie", "sid=abc", "X-Password", "hunter2", "X-Other", "keep");
+            Site.Request(host, "GET", "/Missing.aspx", "", null);
+            Site.Request(host, "GET", "/a%3Cb.aspx", "", null);
             Log = File.ReadAllText(Path.Combine(Logs, DateTime.Now.ToString("yyyy-MM-dd") + ".log"));
         }
     }
@@ -82,11 +84,20 @@ namespace Tests
             Assert.Contains("X-Password:***", run.Log);
             Assert.Contains("X-Other:keep", run.Log);
             Assert.DoesNotContain("hunter2", run.Log);
+            Assert.Contains("name=value&password=***", run.Log);
+            Assert.DoesNotContain("letmein", run.Log);
             var left = Directory.GetFiles(run.Logs).Select(Path.GetFileName).ToList();
             Assert.DoesNotContain("2020-01-01.log", left);
             Assert.Contains(DateTime.Now.AddDays(-3).ToString("yyyy-MM-dd") + ".log", left);
             Assert.Contains("notes.log", left);
             Assert.Contains("2020-13-45.log", left);
+        }
+
+        [Fact]
+        public void ErrorsWithoutAnInnerExceptionOrBeforeAuthenticationAreLogged()
+        {
+            Assert.Contains("Exception message: The file '/Missing.aspx' does not exist.", run.Log);
+            Assert.Contains("Exception message: A potentially dangerous Request.Path value", run.Log);
         }
 
         [Fact]

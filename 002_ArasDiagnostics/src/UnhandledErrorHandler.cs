@@ -179,8 +179,8 @@ namespace Aras.Diagnostics
             sb.Append("Culture:     " + Application.CurrentCulture.Name + "\r\n\r\n");
 
             sb.Append("Assembly location:  " + AppDomain.CurrentDomain.BaseDirectory + "\r\n");
-            sb.Append("Assembly full name: " + e.TargetSite.Module.Assembly.FullName + "\r\n");
-            sb.Append("Assembly version:   " + e.TargetSite.Module.Assembly.GetName().Version + "\r\n");
+            sb.Append("Assembly full name: " + e.TargetSite?.Module.Assembly.FullName + "\r\n");
+            sb.Append("Assembly version:   " + e.TargetSite?.Module.Assembly.GetName().Version + "\r\n");
 
             sb.Append(GetExceptionInfo(e));
 

@@ -31,14 +31,14 @@ namespace Aras.Diagnostics
                         return;
                     }
 
-                    AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
-                    AppDomain.CurrentDomain.SetData(_UnhandledExceptionFlagName, new object());
-
                     _path = path;
                     if (_path.Last() != '\\')
                     {
                         _path = _path + "\\";
                     }
+
+                    AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+                    AppDomain.CurrentDomain.SetData(_UnhandledExceptionFlagName, new object());
                 }
             }
 
@@ -141,7 +141,8 @@ namespace Aras.Diagnostics
             if (request.ContentLength > 0)
             {
                 request.InputStream.Position = 0;
-                headers += new StreamReader(request.InputStream).ReadToEnd();
+                headers += string.Join("&", new StreamReader(request.InputStream).ReadToEnd().Split('&')
+                    .Select(field => IsSensitiveHeader(field.Split('=')[0]) ? field.Split('=')[0] + "=***" : field));
             }
 
             string winUsername = String.Empty;
@@ -154,15 +155,15 @@ namespace Aras.Diagnostics
             msg = msg + "Request Url: " + request.Url + Environment.NewLine +
                                       "Request File Path" + request.FilePath + Environment.NewLine +
                                       "User Host Address: " + request.UserHostAddress + Environment.NewLine +
-                                      "User: " + app.User.Identity.Name + Environment.NewLine +
-                                      "Is Authenticated: " + app.User.Identity.IsAuthenticated + Environment.NewLine +
-                                      "Authentication Type: " + app.User.Identity.AuthenticationType + Environment.NewLine +
+                                      "User: " + app.Context.User?.Identity.Name + Environment.NewLine +
+                                      "Is Authenticated: " + app.Context.User?.Identity.IsAuthenticated + Environment.NewLine +
+                                      "Authentication Type: " + app.Context.User?.Identity.AuthenticationType + Environment.NewLine +
                                       "Thread Account Name: " + winUsername + Environment.NewLine +
                                       Environment.NewLine +
                                       "Post data: " + Environment.NewLine +
                                       headers + Environment.NewLine +
                                       Environment.NewLine +
-                                      UnhandledErrorHandler.GetExceptionInfo(ex.InnerException);
+                                      UnhandledErrorHandler.GetExceptionInfo(ex.InnerException ?? ex);
 
 
             LogMessage(msg);
