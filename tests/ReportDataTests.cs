@@ -44,6 +44,27 @@ namespace Tests
         }
 
         [Fact]
+        public void ItemTypePropertiesAfterAFailedRead() => site.Domain.Check(AFailedReadLeavesNoPartialCache, Joe);
+
+        static void AFailedReadLeavesNoPartialCache()
+        {
+            Config config = ReportStorageTests.Start();
+            typeof(InnovatorAdHocSettings).GetField("_itemTypeProperties", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            const string English = "<AML><Item type='Language' id='1A000000000000000000000000000001' action='edit'><code>{0}</code></Item></AML>";
+            config.InnovatorProxy.applyAML(string.Format(English, "xx"));
+            try
+            {
+                Assert.Throws<KeyNotFoundException>(() => InnovatorAdHocSettings.ItemTypeProperties);
+            }
+            finally
+            {
+                config.InnovatorProxy.applyAML(string.Format(English, "en"));
+            }
+            Assert.Equal(new[] { "DOCUMENT", "PART", "USER" }, InnovatorAdHocSettings.ItemTypeProperties.Keys.OrderBy(k => k));
+            Assert.Contains(InnovatorAdHocSettings.ItemTypeProperties["PART"], p => p.Name == "ITEM_NUMBER");
+        }
+
+        [Fact]
         public void DatabaseSchema() => site.Domain.Check(SchemaWithAliasesForeignPropertiesAndConstraints, Joe);
 
         static void SchemaWithAliasesForeignPropertiesAndConstraints()
@@ -111,6 +132,7 @@ namespace Tests
         {
             site.Domain.Check(ImagesCheckboxesColorsAndFormattedText, Admin + Client);
             site.Domain.Check(DatesStayAsStoredBesideAFieldWithAnOperator, Admin + Client);
+            site.Domain.Check(CurrencyAndPercentFormatsKeepTheNumbers, Admin + Client);
         }
 
         static DataTable Formatted(Field added = null)
@@ -131,6 +153,19 @@ namespace Tests
             Assert.Equal("<div style='background-color:#00FF00'><span>Green</span></div>", bolt["Paint"]);
             Assert.Matches("^<p>Drawing <img \nsrc\n=\n\"http://127.0.0.1:\\d+/vault/F1000000000000000000000000000001/drawing.png\\?token=\\w+\"></p>$", (string)bolt["Description"]);
             Assert.Equal(new DateTime(2026, 11, 5), table.Rows[1]["Created"]);
+        }
+
+        static void CurrencyAndPercentFormatsKeepTheNumbers()
+        {
+            DataTable table = Run(out string sql);
+            Field cost = AdHocContext.CurrentReportSet["Detail"].Fields.Cast<Field>().Single(f => f.ColumnName == "[innovator].[PART].[COST]");
+            var config = (Config)System.Web.HttpContext.Current.Session[Config.SessionConfigKey];
+            cost.FormatString = "{0:C}";
+            config.ProcessDataSet(table.DataSet, "Detail");
+            Assert.Equal(12.5m, table.Rows[0]["Cost"]);
+            cost.FormatString = "{0:P}";
+            config.ProcessDataSet(table.DataSet, "Detail");
+            Assert.Equal(12.5m, table.Rows[0]["Cost"]);
         }
 
         static void DatesStayAsStoredBesideAFieldWithAnOperator()
@@ -192,6 +227,17 @@ namespace Tests
             report.Fields[0].Coefficient = "sum({0})";
             Assert.Equal("SELECT SUM([innovator].[PART].[COST]) FROM [innovator].[PART]", driver.GenerateCommand(ref report, false).CommandText);
             Assert.True((bool)typeof(Field).GetField("ExpressionHasAggregateFunction", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(report.Fields[0]));
+            AdHocSettings.FieldAliases["[innovator].[PART].[COST]"] = "Price";
+            try
+            {
+                report = Parts("COST");
+                report.Fields[0].Coefficient = "[Price] * 2";
+                Assert.Equal("SELECT [innovator].[PART].[COST] * 2 FROM [innovator].[PART]", driver.GenerateCommand(ref report, false).CommandText);
+            }
+            finally
+            {
+                AdHocSettings.FieldAliases.Remove("[innovator].[PART].[COST]");
+            }
         }
 
         [Fact]

@@ -204,6 +204,12 @@ namespace Tests
             site.Domain.Check(ClientJoinedTablesAndUrl, Admin);
             site.Domain.SetReferrer(null);
             site.Domain.Check(ClientUrlFromTheRequest, Admin + "&CLIENTURL=http://127.0.0.1/Innovator/Client");
+            site.Domain.Check(NoClientUrlWithoutReferrerOrParameter, Admin);
+        }
+
+        static void NoClientUrlWithoutReferrerOrParameter()
+        {
+            Assert.Null(Config.InnovatorClientUrl);
         }
 
         static void ClientJoinedTablesAndUrl()

@@ -21,6 +21,7 @@ namespace Tests
         {
             Assert.Equal(Id, Utility.GetReportInfoReportId(new ReportInfo { ReportID = OtherId, Name = "Parts (" + Id.ToLowerInvariant() + ")" }));
             Assert.Equal(OtherId, Utility.GetReportInfoReportId(new ReportInfo { ReportID = OtherId }));
+            Assert.Equal(OtherId, Utility.GetReportInfoReportId(new ReportInfo { ReportID = OtherId, Name = "Parts list" }));
             Assert.Equal("PARTS LIST", Utility.GetKeyedName(new ReportInfo { Name = "Parts list (" + Id + ")" }));
             Assert.Null(Utility.GetKeyedName(new ReportInfo()));
             var site = InSite.Create(Site.Copy("003_ArasIzendaReporting/site"));
@@ -66,6 +67,9 @@ namespace Tests
             Assert.Equal("I2", InnovatorHelper.GetNodeElement(doc, "owned_by_id"));
             Assert.Null(InnovatorHelper.GetNodeElement(doc, "missing"));
             Assert.Null(InnovatorHelper.GetNodeElement(null, "name"));
+            doc.LoadXml("<Item><types>PART&#13;\nDOCUMENT&#13;\nUSER</types><short>PART</short></Item>");
+            Assert.Equal(new[] { "PART", "DOCUMENT", "USER" }, Driver.GetUserSettingList(doc, "types"));
+            Assert.Equal(new[] { "PART" }, Driver.GetUserSettingList(doc, "short"));
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/rs.aspx", ""), new HttpResponse(TextWriter.Null));
             Assert.False(InnovatorHelper.IsExecutingAsSecuredUser());
             InnovatorHelper.BeginExecuteAsSecuredUser();

@@ -225,7 +225,7 @@ namespace Aras.Izenda.Reporting
 
                 if (string.IsNullOrEmpty(alternateUrl))
                 {
-                    alternateUrl = HttpUtility.UrlDecode((HttpContext.Current.Request.UrlReferrer.Query.Split('&').FirstOrDefault(item => item.Contains("CLIENTURL"))).Split('=')[1]);
+                    alternateUrl = HttpUtility.UrlDecode((HttpContext.Current.Request.UrlReferrer?.Query.Split('&').FirstOrDefault(item => item.Contains("CLIENTURL")))?.Split('=')[1]);
                 }
 
                 return alternateUrl;

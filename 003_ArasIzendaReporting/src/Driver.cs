@@ -155,7 +155,7 @@ namespace Aras.Izenda.Reporting
 		{
 			if (settings != null)
 			{
-				return InnovatorHelper.GetNodeElement(settings, name).Remove(13).Split('\n');
+				return InnovatorHelper.GetNodeElement(settings, name).Replace("\r", string.Empty).Split('\n');
 			}
 
 			return new List<string>();
@@ -454,13 +454,13 @@ namespace Aras.Izenda.Reporting
 								row[j] = DateTime.Parse(string.Format(ci, hasFormatString ? field.FormatString : "{0}", ConvertToLocalTime(copyTable.Rows[i][j], ctx)), ci);
 								break;
 							case "decimal":
-								row[j] = decimal.Parse(string.Format(ci, hasFormatString ? field.FormatString : "{0}", copyTable.Rows[i][j]), ci);
+								row[j] = decimal.TryParse(string.Format(ci, hasFormatString ? field.FormatString : "{0}", copyTable.Rows[i][j]), NumberStyles.Any, ci, out decimal decimalValue) ? decimalValue : copyTable.Rows[i][j];
 								break;
 							case "int":
 								row[j] = copyTable.Rows[i][j];
 								break;
 							case "float":
-								row[j] = float.Parse(string.Format(ci, hasFormatString ? field.FormatString : "{0}", copyTable.Rows[i][j]), ci);
+								row[j] = float.TryParse(string.Format(ci, hasFormatString ? field.FormatString : "{0}", copyTable.Rows[i][j]), NumberStyles.Any, ci, out float floatValue) ? floatValue : copyTable.Rows[i][j];
 								break;
 							default:
 								row[j] = copyTable.Rows[i][j];
@@ -571,9 +571,9 @@ namespace Aras.Izenda.Reporting
 										string displayText = stringResult;
 										Dictionary<string, string> dataSource = null;
 
-										if (dataSources.TryGetValue(enhancedProp.DataSource, out dataSource))
+										if (dataSources.TryGetValue(enhancedProp.DataSource, out dataSource) && dataSource.ContainsKey(stringResult))
 										{
-											dataSource.TryGetValue(stringResult, out displayText);
+											displayText = dataSource[stringResult];
 										}
 
 										dt.Rows[rIx][cIx] = "<div style='background-color:{0}'><span>{1}</span></div>".FormatInvariant(HttpUtility.HtmlEncode(stringResult), HttpUtility.HtmlEncode(displayText));
@@ -650,7 +650,7 @@ namespace Aras.Izenda.Reporting
 			}
 
 			// there are no special properties in our DB, so we need to fill "specProps" dictionary manually
-			foreach (var property in datumn.Where(property => !specProps.ContainsKey(property.Name)))
+			foreach (var property in datumn.Where(property => !specProps.ContainsKey("[innovator].[{0}].[{1}]".FormatInvariant(property.SourceItem.ToUpperInvariant(), property.Name.ToUpperInvariant()))))
 			{
 				specProps.Add("[innovator].[{0}].[{1}]".FormatInvariant(property.SourceItem.ToUpperInvariant(), property.Name.ToUpperInvariant()), property);
 			}
@@ -874,7 +874,7 @@ ON
 
 				if (joinedTables.Count == 0)
 				{
-					schema.Tables.AllKeys.CopyTo(new string[schema.Tables.Count], 0);
+					tableNames.AddRange(schema.Tables.AllKeys);
 				}
 				else
 				{
@@ -1115,13 +1115,17 @@ ON
 				var result = new DataSet();
 
 				command.Connection = this.InnovatorDbConnection;
-				using (var adapter = new SqlDataAdapter((SqlCommand)command))
+				try
 				{
-					adapter.Fill(result);
+					using (var adapter = new SqlDataAdapter((SqlCommand)command))
+					{
+						adapter.Fill(result);
+					}
 				}
-
-
-				this.RevertConection(command.Connection);
+				finally
+				{
+					this.RevertConection(command.Connection);
+				}
 
 				Trace.WriteLine("***** GetDataSet: base impl. skipped");
 				return result;
@@ -1369,7 +1373,7 @@ ON
 						correctedVariable = variable.Substring(9, variable.Length - 9);
 					}
 
-					if (!correct.ContainsKey(correctedVariable))
+					if (!correct.ContainsKey(variable))
 					{
 						string columnName;
 						IList<Table> tablesToIterate;
@@ -1387,7 +1391,7 @@ ON
 						if (AdHocSettings.FieldAliases != null && AdHocSettings.FieldAliases.Count > 0)
 						{
 							// We need this list to reach the index of column in the Aliases list.
-							var list = AdHocSettings.FieldAliases.Cast<string>().ToList();
+							var list = Enumerable.Range(0, AdHocSettings.FieldAliases.Count).Select(index => AdHocSettings.FieldAliases[index]).ToList();
 
 							for (int aliasesIndex = 0; aliasesIndex < AdHocSettings.FieldAliases.Count; aliasesIndex++)
 							{

@@ -40,10 +40,10 @@ namespace Aras.Izenda.Reporting
             {
                 // Reloads on first use, and also whenever the cache is empty, so a query that
                 // returned no rows is retried on every access. There is no locking around this
-                // rebuild.
+                // rebuild: each one fills its own dictionary and publishes it only once complete.
                 if (_itemTypeProperties == null || _itemTypeProperties.Count == 0)
                 {
-                    _itemTypeProperties = new Dictionary<string, List<Property>>();
+                    var itemTypeProperties = new Dictionary<string, List<Property>>();
 
                     //Obtain suffixes as well as language codes
                     Config serverConfig = (Config)HttpContext.Current.Session["ReportingInitializationConfig"];
@@ -70,7 +70,8 @@ namespace Aras.Izenda.Reporting
                     }
 
                     //Now execute default query to getting all property
-                    ExecuteSqlQuery(codeSuffix, labelWithSuffix);
+                    ExecuteSqlQuery(codeSuffix, labelWithSuffix, itemTypeProperties);
+                    _itemTypeProperties = itemTypeProperties;
                 }
                 return _itemTypeProperties;
             }
@@ -130,7 +131,7 @@ namespace Aras.Izenda.Reporting
         /// INSTANCE_DATA, and DataSourceAliases is also set, mapping "[innovator].[table]" to the
         /// item type label.
         /// </summary>
-        private static void ExecuteSqlQuery(Dictionary<string, string> codeSuffix, List<string> labelWithSuffix)
+        private static void ExecuteSqlQuery(Dictionary<string, string> codeSuffix, List<string> labelWithSuffix, Dictionary<string, List<Property>> itemTypeProperties)
         {
             string sqlQuery = string.Format(CultureInfo.InvariantCulture,
                 @"SELECT it.LABEL AS IT_LABEL, it.NAME AS IT_NAME, it.INSTANCE_DATA AS IT_INSTANCE_DATA, prop.NAME AS PROP_NAME, prop.DATA_TYPE AS PROP_DATA_TYPE, prop.DATA_SOURCE AS PROP_DATA_SOURCE, {0} FROM innovator.ITEMTYPE AS it INNER JOIN innovator.PROPERTY AS prop ON prop.SOURCE_ID = it.ID",
@@ -149,14 +150,14 @@ namespace Aras.Izenda.Reporting
                         string itemType = reader["IT_INSTANCE_DATA"].ToString();
                         string propName = reader["PROP_NAME"].ToString();
                         List<Property> itemTypeProperty;
-                        if (_itemTypeProperties.ContainsKey(itemType))
+                        if (itemTypeProperties.ContainsKey(itemType))
                         {
-                            itemTypeProperty = _itemTypeProperties[itemType];
+                            itemTypeProperty = itemTypeProperties[itemType];
                         }
                         else
                         {
                             itemTypeProperty = new List<Property>();
-                            _itemTypeProperties.Add(itemType, itemTypeProperty);
+                            itemTypeProperties.Add(itemType, itemTypeProperty);
                         }
                         Dictionary<string, string> propertyLabels = new Dictionary<string, string>();
                         foreach (KeyValuePair<string, string> pair in codeSuffix)

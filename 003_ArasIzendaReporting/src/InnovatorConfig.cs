@@ -221,8 +221,8 @@ namespace Aras.Izenda.Reporting
         internal virtual string GetInnovatorDbConnectionString(string databaseName)
         {
             ConnectionStringSettings connectionString = this.ExtConfiguration.ConnectionStrings.ConnectionStrings[databaseName];
-            // With no HttpContext, a missing name falls through to the return below and throws
-            // NullReferenceException. With a context, the request is ended with a 500 response.
+            // With no HttpContext, a missing name falls through to the return below and gives
+            // null. With a context, the request is ended with a 500 response.
             if (connectionString == null && HttpContext.Current != null)
             {
                 HttpContext.Current.Response.Clear();
@@ -230,7 +230,7 @@ namespace Aras.Izenda.Reporting
                 HttpContext.Current.Response.StatusDescription = String.Format(CultureInfo.InvariantCulture, "Connection string \"{0}\" not found", databaseName);
                 HttpContext.Current.Response.End();
             }
-            return this.ExtConfiguration == null ? null : connectionString.ConnectionString;
+            return connectionString == null ? null : connectionString.ConnectionString;
         }
 
         internal virtual string GetAppSetting(string name)

@@ -78,10 +78,10 @@ namespace Aras.Izenda.Reporting
                     }
                     innovator = IomFactory.CreateInnovator(conn);
                 }
+                // Set inside the lock, after every successful check, so the timeout counts from the
+                // last use and not from login, and no other thread sees a stale time.
+                lastActivity = DateTime.UtcNow;
             }
-            // Set outside the lock, after every successful check, so the timeout counts from the
-            // last use and not from login.
-            lastActivity = DateTime.UtcNow;
         }
 
         internal TimeSpan InactivityTimeSpan => DateTime.UtcNow.Subtract(lastActivity);

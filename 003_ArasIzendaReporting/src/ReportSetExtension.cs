@@ -29,9 +29,10 @@ namespace Aras.Izenda.Reporting
         static internal DataContractSerializer ReportExtensionsSerializer = new DataContractSerializer(typeof(ReportSetExtension));
 
         /// <summary>
-        /// Cache of item type labels by id, shared across all requests. It is reset on every Load,
+        /// Cache of item type labels by id, one for each thread. It is reset on every Load,
         /// so it only reuses labels within one load.
         /// </summary>
+        [ThreadStatic]
         static Dictionary<string, string> itemTypeLabelsById;
 
         [SuppressMessage("Microsoft.Usage", "CA2202:Do not dispose objects multiple times")]
@@ -161,14 +162,14 @@ namespace Aras.Izenda.Reporting
                     string property = ((XmlElement)nodeList[3]).GetAttribute("data-value");
                     XmlElement el = (XmlElement)nodeList[8];
                     // A text first child is replaced as text. Otherwise the label is put in front
-                    // of the existing markup as raw XML.
+                    // of the existing markup as text.
                     if (el.FirstChild.NodeType == XmlNodeType.Text)
                     {
                         el.FirstChild.InnerText = itemTypeLabelsById[itemTypeId] + property;
                     }
                     else
                     {
-                        el.InnerXml = itemTypeLabelsById[itemTypeId] + property + el.FirstChild.InnerXml;
+                        el.PrependChild(el.OwnerDocument.CreateTextNode(itemTypeLabelsById[itemTypeId] + property));
                     }
                 }
                 for (int i = 9; i < nodeList.Count; i++)

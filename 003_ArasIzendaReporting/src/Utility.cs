@@ -88,7 +88,7 @@ namespace Aras.Izenda.Reporting
             {
                 reportId = IdRegex.Match(reportInfo.ReportID).Value;
             }
-            if (!string.IsNullOrWhiteSpace(reportInfo.Name))
+            if (!string.IsNullOrWhiteSpace(reportInfo.Name) && IdRegex.IsMatch(reportInfo.Name.ToUpperInvariant()))
             {
                 reportId = IdRegex.Match(reportInfo.Name.ToUpperInvariant()).Value;
             }
