@@ -91,9 +91,8 @@ namespace Aras.Diagnostics
 
         private static void CaptureScreenToFile(string filePath)
         {
-            string filePath1 = filePath;
             var fileIoPermission =
-             new FileIOPermission(FileIOPermissionAccess.Write, filePath1);
+             new FileIOPermission(FileIOPermissionAccess.Write, filePath);
             try
             {
                 fileIoPermission.Demand();
@@ -209,9 +208,8 @@ namespace Aras.Diagnostics
 
         private static bool IsLogDirValid(string path)
         {
-            string path1 = path;
             var fileIoPermission =
-             new FileIOPermission(FileIOPermissionAccess.Write, path1);
+             new FileIOPermission(FileIOPermissionAccess.Write, path);
             try
             {
                 fileIoPermission.Demand();
