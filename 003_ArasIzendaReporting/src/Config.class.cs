@@ -255,7 +255,7 @@ namespace Aras.Izenda.Reporting
         internal static void AddForeignProperties(ReportSet reportSet)
         {
             Trace.WriteLine("AddForeignProperties");
-            var cachedDic = ((Driver)AdHocContext.Driver).GetCacheOrCreate<Dictionary<string, string>>("ForeignProperties");
+            var cachedDic = ((Driver)AdHocContext.Driver).GetCacheOrCreate<Dictionary<string, string>>(Driver.ForeignPropsKey);
 
             foreach (var repKey in reportSet.Reports)
             {
@@ -382,7 +382,7 @@ namespace Aras.Izenda.Reporting
                     fields.Add(field);
                 }
             }
-            var specProps = driver.GetCacheOrCreate<Dictionary<string, InnovatorAdHocSettings.Property>>("SpecialProperties");
+            var specProps = driver.GetCacheOrCreate<Dictionary<string, InnovatorAdHocSettings.Property>>(Driver.SpecPropsKey);
 
             if (specProps == null || specProps.Count == 0)
             {
@@ -491,7 +491,7 @@ namespace Aras.Izenda.Reporting
                 rs.ReadXml(definitionXml);
 
                 //extension loading
-                rs.SetVolatileOption("InnovatorExtension", ReportSetExtension.Load(InnovatorProxy, rs));
+                rs.SetVolatileOption(ReportSetExtension.DictionaryKey, ReportSetExtension.Load(InnovatorProxy, rs));
 
                 rs.ReportName = rs.Title;
                 if (rs.ReportName.IndexOf(itemId, StringComparison.OrdinalIgnoreCase) < 0)
@@ -609,7 +609,7 @@ namespace Aras.Izenda.Reporting
             using (StringWriter sw = new StringWriter(CultureInfo.InvariantCulture))
             using (XmlTextWriter xWriter = new XmlTextWriter(sw))
             {
-                ReportSetExtension ext = (ReportSetExtension)reportSet.GetVolatileOption("InnovatorExtension") ?? new ReportSetExtension();
+                ReportSetExtension ext = (ReportSetExtension)reportSet.GetVolatileOption(ReportSetExtension.DictionaryKey) ?? new ReportSetExtension();
                 if (ext.ClientData == null)
                 {
                     ext.ClientData = new ClientReportSetData();

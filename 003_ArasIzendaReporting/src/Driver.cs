@@ -167,7 +167,7 @@ namespace Aras.Izenda.Reporting
 		/// <returns>The IN ARAS ITEM TYPE MODE.</returns>
 		public string CheckAllowedItemTypeMode()
 		{
-			string mode = Config.GetHttpVariable("ITEMTYPEMODE");
+			string mode = Config.GetHttpVariable(Config.ItemTypeModeParamName);
 			if (string.IsNullOrWhiteSpace(mode)) return string.Empty;
 
 			mode = MustFilterAllowedItemTypes() && mode != "itm_featured" ? "itm_featured" : mode;
@@ -214,7 +214,7 @@ namespace Aras.Izenda.Reporting
 		public bool MustFilterAllowedItemTypes()
 		{
 			var mode = ItemTypeMode.Featured;
-			string modeStr = Config.GetHttpVariable("ITEMTYPEMODE");
+			string modeStr = Config.GetHttpVariable(Config.ItemTypeModeParamName);
 
 			if (!string.IsNullOrWhiteSpace(modeStr) && modeStr.Length > 3)
 			{

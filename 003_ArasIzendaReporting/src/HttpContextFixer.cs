@@ -43,7 +43,7 @@ namespace Aras.Izenda.Reporting
             // Nothing is stored unless an id was found, so ITEMID is never set to an empty value.
             if (!string.IsNullOrWhiteSpace(id))
             {
-                HttpContext.Current.Items["ITEMID"] = id;
+                HttpContext.Current.Items[Config.ItemIdParamName] = id;
             }
         }
     }

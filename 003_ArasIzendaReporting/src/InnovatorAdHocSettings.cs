@@ -46,7 +46,7 @@ namespace Aras.Izenda.Reporting
                     var itemTypeProperties = new Dictionary<string, List<Property>>();
 
                     //Obtain suffixes as well as language codes
-                    Config serverConfig = (Config)HttpContext.Current.Session["ReportingInitializationConfig"];
+                    Config serverConfig = (Config)HttpContext.Current.Session[Config.SessionConfigKey];
                     // Fetches every language's suffix and code, so the query can read one LABEL
                     // column per language.
                     Aras.IOM.Item _langs = serverConfig.InnovatorProxy.applyAML(@"<AML><Item type='Language' action='get' select='suffix, code' /></AML>");

@@ -157,7 +157,7 @@ namespace Aras.Izenda.Reporting
             }
             InnovatorConfig serverConfig = null;
 
-            Readerlock.AcquireReaderLock(-1);
+            Readerlock.AcquireReaderLock(Timeout.Infinite);
             try
             {
                 serverConfig = (InnovatorConfig)HttpRuntime.Cache.Get(cachedInstanceKey);
@@ -171,7 +171,7 @@ namespace Aras.Izenda.Reporting
                 // Built outside the lock, so a slow file read does not block readers. The returned
                 // instance may not be the one that ends up cached if another request adds first.
                 serverConfig = createNewInstance(parameters);
-                Readerlock.AcquireWriterLock(-1);
+                Readerlock.AcquireWriterLock(Timeout.Infinite);
                 try
                 {
                     // Cache.Add does nothing if the key already exists. The entry is dropped when

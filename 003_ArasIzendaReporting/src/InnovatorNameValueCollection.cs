@@ -38,7 +38,7 @@ namespace Aras.Izenda.Reporting
         /// </summary>
         private static string GetLocalizedName(String key)
         {
-            Config config = (Config)HttpContext.Current.Session["ReportingInitializationConfig"];
+            Config config = (Config)HttpContext.Current.Session[Config.SessionConfigKey];
 
             var isoCode = config.InnovatorProxy.getI18NSessionContext().GetLanguageCode();
             // A language entry with an empty alias for this key falls through to the "en" alias.

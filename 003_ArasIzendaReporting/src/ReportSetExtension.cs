@@ -48,7 +48,7 @@ namespace Aras.Izenda.Reporting
             {
                 return null;
             }
-            Item reportItem = innovator.getItemById("SelfServiceReport", Utility.GetReportId(reportSet));
+            Item reportItem = innovator.getItemById(Config.ReportItemTypeName, Utility.GetReportId(reportSet));
             string extensionXml = reportItem == null ? null : reportItem.getProperty("extension");
             if (extensionXml == null)
             {

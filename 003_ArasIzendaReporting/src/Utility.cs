@@ -81,7 +81,7 @@ namespace Aras.Izenda.Reporting
             string reportId = null;
             if (reportInfo == null)
             {
-                reportId = Config.GetHttpVariable("ITEMID");
+                reportId = Config.GetHttpVariable(Config.ItemIdParamName);
                 return reportId;
             }
             if (!string.IsNullOrWhiteSpace(reportInfo.ReportID))
@@ -125,7 +125,7 @@ namespace Aras.Izenda.Reporting
         {
             // The ITEMID set by HttpContextFixer takes priority. After that comes the ReportID,
             // then an id found in the upper-cased report name.
-            string reportId = Config.GetHttpVariable("ITEMID");
+            string reportId = Config.GetHttpVariable(Config.ItemIdParamName);
             if (!string.IsNullOrWhiteSpace(reportId))
             {
                 return reportId;
