@@ -235,12 +235,10 @@ namespace Aras.Izenda.Reporting
         public static string GetHttpVariable(string name)
         {
             Trace.WriteLine("GetHttpVariable");
-            string http;
-            http = HttpContext.Current.Request[name];
+            string http = HttpContext.Current.Request[name];
             if (!string.IsNullOrWhiteSpace(http)) return http;
 
             //try to parse from UrlReferrer
-            http = null;
             Uri urlReferrer = HttpContext.Current.Request.UrlReferrer;
             if (urlReferrer != null)
             {

@@ -183,8 +183,7 @@ namespace Aras.Izenda.Reporting
 			if (settings != null)
 				return settings;
 
-			string amlString = string.Format(CultureInfo.InvariantCulture, "<AML><Item type='Method' action='GetSSRSetting'/></AML>");
-			XmlDocument resultElement = config.InnovatorProxy.applyAML(amlString).dom;
+			XmlDocument resultElement = config.InnovatorProxy.applyAML("<AML><Item type='Method' action='GetSSRSetting'/></AML>").dom;
 			XmlNode node = resultElement.SelectSingleNode("//Item");
 			settings = new UserReportSettings();
 			bool boolResult;
@@ -1221,7 +1220,7 @@ ON
 					}
 					else
 					{
-						string columnName = Aras.Izenda.Reporting.InnovatorAdHocSettings.FieldAliasesCustom[field.SqlName];
+						string columnName = InnovatorAdHocSettings.FieldAliasesCustom[field.SqlName];
 						if (!string.IsNullOrEmpty(columnName))
 						{
 							if (repeatedNames.ContainsKey(columnName))
@@ -1257,15 +1256,14 @@ ON
 
 			foreach (global::Izenda.AdHoc.Field field in report.Fields)
 			{
-				if (privateField != null && !string.IsNullOrEmpty(field.Coefficient) && string.IsNullOrEmpty(((string)privateField.GetValue(field))))
+				if (privateField != null && !string.IsNullOrEmpty(field.Coefficient) && string.IsNullOrEmpty((string)privateField.GetValue(field)))
 				{
 					FormattedCoefficient(field, report, field.Coefficient);
 				}
 			}
 
 			var command = base.GenerateCommand(ref report, grandTotalCommand);
-			string sql = command.CommandText;
-			Trace.WriteLine("***** GenerateCommand: " + sql);
+			Trace.WriteLine("***** GenerateCommand: " + command.CommandText);
 
 			return command;
 		}
@@ -1350,7 +1348,7 @@ ON
 					{
 						#region aggregate functions
 						var prop = privateFields.FirstOrDefault(x => x.Name == "ExpressionHasAggregateFunction");
-						prop.SetValue(field, ((bool)prop.GetValue(field)) || (function == "AVG" || function == "AVG" || function == "COUNT" || function == "MAX" || function == "MIN" || function == "SUM"));
+						prop.SetValue(field, ((bool)prop.GetValue(field)) || (function == "AVG" || function == "COUNT" || function == "MAX" || function == "MIN" || function == "SUM"));
 						#endregion
 					}
 				}

@@ -209,13 +209,12 @@ namespace Aras.Izenda.Reporting
             // were the root web.config.
             VirtualDirectoryMapping mapping = new VirtualDirectoryMapping(extConfigPathInfo.DirectoryName, true, extConfigPathInfo.Name);
 
-            Configuration configuration = WebConfigurationManager.OpenMappedWebConfiguration(new WebConfigurationFileMap()
+            return WebConfigurationManager.OpenMappedWebConfiguration(new WebConfigurationFileMap()
             {
                 VirtualDirectories = { { "/", mapping } }
             },
             "/",
             HostingEnvironment.SiteName);
-            return configuration;
         }
 
         internal virtual string GetInnovatorDbConnectionString(string databaseName)

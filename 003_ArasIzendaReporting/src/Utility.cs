@@ -78,12 +78,11 @@ namespace Aras.Izenda.Reporting
         /// </summary>
         public static string GetReportInfoReportId(ReportInfo reportInfo)
         {
-            string reportId = null;
             if (reportInfo == null)
             {
-                reportId = Config.GetHttpVariable(Config.ItemIdParamName);
-                return reportId;
+                return Config.GetHttpVariable(Config.ItemIdParamName);
             }
+            string reportId = null;
             if (!string.IsNullOrWhiteSpace(reportInfo.ReportID))
             {
                 reportId = IdRegex.Match(reportInfo.ReportID).Value;
