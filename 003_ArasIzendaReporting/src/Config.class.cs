@@ -712,16 +712,16 @@ namespace Aras.Izenda.Reporting
             var stringItems = new List<string>();
             for (int i = 0; i < queryServerIdentities.getItemCount(); i++)
             {
-                string curNeededId = queryServerIdentities.getItemByIndex(i).getID();
-                stringItems.Add("'" + curNeededId + "'");
+                string identityId = queryServerIdentities.getItemByIndex(i).getID();
+                stringItems.Add("'" + identityId + "'");
             }
-            string finalResult = stringItems.Aggregate((i, j) => i + "," + j);
+            string identityIdList = stringItems.Aggregate((i, j) => i + "," + j);
 
             string safeId = (id ?? string.Empty).Replace("'", "''");
 
             Aras.IOM.Item qCurrentSRShared = this.InnovatorProxy.newItem("SelfServiceReportSharedWith", "get");
             qCurrentSRShared.setAttribute("select", "related_id,access_rights");
-            qCurrentSRShared.setAttribute("where", string.Format(CultureInfo.InvariantCulture, @"SOURCE_ID='{1}' AND RELATED_ID in ({0})", finalResult, safeId));
+            qCurrentSRShared.setAttribute("where", string.Format(CultureInfo.InvariantCulture, @"SOURCE_ID='{1}' AND RELATED_ID in ({0})", identityIdList, safeId));
 
             Aras.IOM.Item related_ids = qCurrentSRShared.apply();
             int maxWeight = -1;
@@ -731,11 +731,11 @@ namespace Aras.Izenda.Reporting
                 string bestWeightValueRes = "";
                 for (int i = 0; i < related_ids.getItemCount(); i++)
                 {
-                    string ss = related_ids.getItemByIndex(i).getProperty("access_rights");
-                    int curWeight = getWeight(ss);
+                    string accessRights = related_ids.getItemByIndex(i).getProperty("access_rights");
+                    int curWeight = getWeight(accessRights);
                     if (curWeight > maxWeight)
                     {
-                        bestWeightValueRes = ss;
+                        bestWeightValueRes = accessRights;
                         maxWeight = curWeight;
                     }
                 }

@@ -638,18 +638,18 @@ namespace Aras.Izenda.Reporting
 					"formatted text"
 				};
 
-			var datumn = new List<InnovatorAdHocSettings.Property>();
+			var specialProperties = new List<InnovatorAdHocSettings.Property>();
 
-			foreach (var itm in (from itm in InnovatorAdHocSettings.ItemTypeProperties
-								let datumX = itm.Value.Where(x => dataTypes.Any(y => y == x.DataType))
-								where datumX != null && datumX.Count() > 0
-								select datumX))
+			foreach (var itemTypeSpecialProperties in (from itm in InnovatorAdHocSettings.ItemTypeProperties
+								let special = itm.Value.Where(x => dataTypes.Any(y => y == x.DataType))
+								where special != null && special.Count() > 0
+								select special))
 			{
-				datumn.AddRange(itm);
+				specialProperties.AddRange(itemTypeSpecialProperties);
 			}
 
 			// there are no special properties in our DB, so we need to fill "specProps" dictionary manually
-			foreach (var property in datumn.Where(property => !specProps.ContainsKey("[innovator].[{0}].[{1}]".FormatInvariant(property.SourceItem.ToUpperInvariant(), property.Name.ToUpperInvariant()))))
+			foreach (var property in specialProperties.Where(property => !specProps.ContainsKey("[innovator].[{0}].[{1}]".FormatInvariant(property.SourceItem.ToUpperInvariant(), property.Name.ToUpperInvariant()))))
 			{
 				specProps.Add("[innovator].[{0}].[{1}]".FormatInvariant(property.SourceItem.ToUpperInvariant(), property.Name.ToUpperInvariant()), property);
 			}
@@ -1400,32 +1400,32 @@ ON
 									string tblJoinedName = string.Empty;
 									string tblName = string.Empty;
 
-									var tmp = alias.Split(new[] { "].[" }, StringSplitOptions.RemoveEmptyEntries);
+									var aliasParts = alias.Split(new[] { "].[" }, StringSplitOptions.RemoveEmptyEntries);
 
-									for (int tmpIndex = 0; tmpIndex < tmp.Length; tmpIndex++)
+									for (int partIndex = 0; partIndex < aliasParts.Length; partIndex++)
 									{
-										if (tmp[tmpIndex].StartsWith("[", StringComparison.OrdinalIgnoreCase))
+										if (aliasParts[partIndex].StartsWith("[", StringComparison.OrdinalIgnoreCase))
 										{
-											tmp[tmpIndex] = tmp[tmpIndex].Substring(1);
+											aliasParts[partIndex] = aliasParts[partIndex].Substring(1);
 										}
 
-										if (tmp[tmpIndex].EndsWith("]", StringComparison.OrdinalIgnoreCase))
+										if (aliasParts[partIndex].EndsWith("]", StringComparison.OrdinalIgnoreCase))
 										{
-											tmp[tmpIndex] = tmp[tmpIndex].Substring(0, tmp[tmpIndex].Length - 1);
+											aliasParts[partIndex] = aliasParts[partIndex].Substring(0, aliasParts[partIndex].Length - 1);
 										}
 
-										tmp[tmpIndex] = tmp[tmpIndex].Trim();
+										aliasParts[partIndex] = aliasParts[partIndex].Trim();
 									}
 
-									alias = tmp[tmp.Length - 1];
-									if (tmp.Length > 1)
+									alias = aliasParts[aliasParts.Length - 1];
+									if (aliasParts.Length > 1)
 									{
-										tblJoinedName = tmp[tmp.Length - 2];
+										tblJoinedName = aliasParts[aliasParts.Length - 2];
 									}
 
-									if (tmp.Length > 2)
+									if (aliasParts.Length > 2)
 									{
-										tblName = tmp[tmp.Length - 3];
+										tblName = aliasParts[aliasParts.Length - 3];
 									}
 
 									var column = AdHocContext.Driver.DatabaseSchema.FindColumn(AdHocSettings.FieldAliases.Keys[aliasesIndex]);

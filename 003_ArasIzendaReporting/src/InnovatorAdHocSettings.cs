@@ -49,12 +49,12 @@ namespace Aras.Izenda.Reporting
                     Config serverConfig = (Config)HttpContext.Current.Session[Config.SessionConfigKey];
                     // Fetches every language's suffix and code, so the query can read one LABEL
                     // column per language.
-                    Aras.IOM.Item _langs = serverConfig.InnovatorProxy.applyAML(@"<AML><Item type='Language' action='get' select='suffix, code' /></AML>");
+                    Aras.IOM.Item languages = serverConfig.InnovatorProxy.applyAML(@"<AML><Item type='Language' action='get' select='suffix, code' /></AML>");
                     List<String> labelWithSuffix = new List<string>();
                     Dictionary<string, string> codeSuffix = new Dictionary<string, string>();
-                    for (int langIndex = 0; langIndex < _langs.getItemCount(); langIndex++)
+                    for (int langIndex = 0; langIndex < languages.getItemCount(); langIndex++)
                     {
-                        Aras.IOM.Item lang = _langs.getItemByIndex(langIndex);
+                        Aras.IOM.Item lang = languages.getItemByIndex(langIndex);
                         string suffix = lang.getProperty("suffix");
                         // The suffix is pasted straight into SQL column names, so anything that is
                         // not purely word characters is skipped. An empty or null suffix is
