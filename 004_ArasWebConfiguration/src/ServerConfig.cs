@@ -122,12 +122,12 @@ namespace Aras.Web.Configuration
     /// Method to remove all track objects from the Cache.</summary>
     protected static void ClearCacheTrackObjects()
     {
-      System.Collections.IDictionaryEnumerator mRtTrackEnum = HttpRuntime.Cache.GetEnumerator();
+      System.Collections.IDictionaryEnumerator cacheEnumerator = HttpRuntime.Cache.GetEnumerator();
       // Removing the current entry while the cache enumerator is running is done here on purpose;
       // each removed key has already been read from the enumerator.
-      while (mRtTrackEnum.MoveNext())
+      while (cacheEnumerator.MoveNext())
       {
-        string key = mRtTrackEnum.Key.ToString();
+        string key = cacheEnumerator.Key.ToString();
         if (key.StartsWith("trackObjectName_", System.StringComparison.OrdinalIgnoreCase))
         {
           HttpRuntime.Cache.Remove(key);
